@@ -327,7 +327,7 @@ namespace Anagram
                 Command(SRC, "USE CHAN" + userParameters.CHANNEL);
                 Command(SRC, "LOCAL");
 
-                Command(DMM, "NPLC 100");
+                Command(DMM, "NPLC " + userParameters.NPLC);
                 Command(DMM, "RANGE AUTO");
                 Command(DMM, "AZERO " + (userParameters.AUTOZERO ? "ON" : "OFF"));
 

@@ -61,6 +61,7 @@ public class ProgramTests
 
         Assert.Contains("Found instrument 'HP3245A' on GPIB address '9'", output);
         Assert.Contains("Found instrument 'HP3458A' on GPIB address '22'", output);
+        Assert.Contains("DMM NPLC 1 sent", output);
         Assert.Contains("*** passed smoke tests ***", output);
         Assert.DoesNotContain("*** performance tests ***", output);
         Assert.Contains("line frequency variation,0", output);
