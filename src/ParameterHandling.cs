@@ -69,6 +69,11 @@ namespace Anagram
 
             char[] delim = new char[] { '/', '=' };
 
+            // A config file key named like a field is taken as that switch, ahead of the command
+            // line so that a switch given there wins.
+            var appSettings = System.Configuration.ConfigurationManager.AppSettings;
+            args = fields.Where(field => appSettings[field.Name] != null).Select(field => "/" + field.Name + "=" + appSettings[field.Name]).Concat(args).ToArray();
+
             log.Write("user parameters are '" + string.Join(" ", args) + "'");
 
             foreach (string arg in args)

@@ -91,6 +91,27 @@ public class ProgramTests
         Assert.Equal(45, RowsOf(csv, "post calibration results DCV (sorted by target value)"));
     }
 
+    [Fact]
+    public void ConfigFileSetsSwitchesAndTheLogDirectoryAndTheCommandLineWins()
+    {
+        string programFolder = Directory.CreateTempSubdirectory("3245Acalibration-program-").FullName;
+        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
+            File.Copy(file, Path.Combine(programFolder, Path.GetFileName(file)));
+        string logFolder = Directory.CreateDirectory(Path.Combine(programFolder, "logs")).FullName;
+        File.WriteAllText(Path.Combine(programFolder, "3245Acalibration.dll.config"),
+            "<configuration><appSettings>" +
+            "<add key=\"log-directory\" value=\"" + logFolder + "\" />" +
+            "<add key=\"TITLE\" value=\"from config\" />" +
+            "<add key=\"NPLC\" value=\"10\" />" +
+            "</appSettings></configuration>");
+
+        var (output, folder) = Start(programFolder, "/RUNPERFORMANCECHECK", "/RESOLUTION=HIGH", "/SETTLETIMEINMS=0", "/NPLC=1");
+
+        Assert.True(File.Exists(Path.Combine(folder, "FROM CONFIG.csv")));
+        Assert.Contains("DMM NPLC 1 sent", output);
+        Assert.Single(Directory.GetFiles(logFolder, "3245Acalibration - *.log"));
+    }
+
     /// <summary>
     /// Counts the rows below the heading that follows a section's title, up to the next blank line.
     /// </summary>
