@@ -159,11 +159,11 @@ namespace Anagram
             new Test(CalType.DCI, Resolution.HIGH, 10E-3,  -5E-3, 59e-8),  // 10mA, -5mA, 590nA
             new Test(CalType.DCI, Resolution.HIGH, 10E-3, -10E-3, 960e-9),   // 10mA, -10mA, 960nA
 
-            new Test(CalType.DCI, Resolution.HIGH, 100E-3, 100E-3, 2350e-9),   // 100mA, 100mA, 2350nA
-            new Test(CalType.DCI, Resolution.HIGH, 100E-3,  50E-3, 134e-8),   // 100mA, 50mA, 1.34uA
+            new Test(CalType.DCI, Resolution.HIGH, 100E-3, 100E-3, 23500e-9),   // 100mA, 100mA, 23.5uA
+            new Test(CalType.DCI, Resolution.HIGH, 100E-3,  50E-3, 134e-7),   // 100mA, 50mA, 13.4uA
             new Test(CalType.DCI, Resolution.HIGH, 100E-3,   0,    330e-8),   // 100mA, 0, 3.3uA
-            new Test(CalType.DCI, Resolution.HIGH, 100E-3, -50E-3, 134e-8),   // 100mA, -50mA, 1.34uA
-            new Test(CalType.DCI, Resolution.HIGH, 100E-3,-100E-3, 2350e-9),    // 100mA, -100mA, 2350nA
+            new Test(CalType.DCI, Resolution.HIGH, 100E-3, -50E-3, 134e-7),   // 100mA, -50mA, 13.4uA
+            new Test(CalType.DCI, Resolution.HIGH, 100E-3,-100E-3, 23500e-9),    // 100mA, -100mA, 23.5uA
 
 
             new Test(CalType.DCI, Resolution.LOW, 100e-6, 100e-6, 630e-9),  // 100uA, 100uA, 630nA

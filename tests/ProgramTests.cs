@@ -92,6 +92,15 @@ public class ProgramTests
     }
 
     [Fact]
+    public void DciPerformanceCheckTakesTheManualsLimitsOnThe100mARange()
+    {
+        string output = Run("/RUNPERFORMANCECHECK", "/CALTYPE=DCI", "/RESOLUTION=HIGH", "/SETTLETIMEINMS=0", "/NPLC=1");
+
+        Assert.Contains("target 1E-01A result 1E-01A target accuracy 23500nA", output);
+        Assert.Contains("target 5E-02A result 5E-02A target accuracy 13400nA", output);
+    }
+
+    [Fact]
     public void ConfigFileSetsSwitchesAndTheLogDirectoryAndTheCommandLineWins()
     {
         string programFolder = Directory.CreateTempSubdirectory("3245Acalibration-program-").FullName;
