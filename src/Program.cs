@@ -546,7 +546,7 @@ namespace Anagram
                 Command(DMM, "NRDGS 1,LINE", false);
 
                // The reading is taken straight away, with the wait sized to the integration time.
-               calTest.result = QueryAsDouble(DMM, "TRIG AUTO", false, NplcInMS); // read as fast as poss!
+               calTest.result = double.Parse(Query(DMM, "TRIG AUTO", false, NplcInMS)); // read as fast as poss!
 
                 calTest.errorCode = int.Parse(Query(SRC, "ERR?", false));
 
@@ -718,7 +718,7 @@ namespace Anagram
             // unchanged.
             Test afterTest = thisTest;
 
-            afterTest.result = QueryAsDouble(DMM, "TRIG AUTO",false, NplcInMS);
+            afterTest.result = double.Parse(Query(DMM, "TRIG AUTO",false, NplcInMS));
 
             Command(DMM, "TRIG HOLD", false);
 
