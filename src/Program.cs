@@ -461,7 +461,7 @@ namespace Anagram
 
             int index = 0;
 
-            performanceResults = new Tests();
+            performanceResults = performanceResults ?? new Tests();
 
             foreach (Test test in calType == CalType.DCV ? dcvPerformanceTests : dciPerformanceTests)
             {
