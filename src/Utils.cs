@@ -31,7 +31,7 @@ namespace Anagram
                         File.Delete(csvFileName);
                         deleteFile = true;
                     }
-                    catch (Exception)
+                    catch (IOException)
                     {
                         // Logs the wait notice at most once per minute, not once per one-second
                         // retry.
