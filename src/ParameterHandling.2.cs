@@ -107,7 +107,7 @@ namespace Anagram
             }
 
             // A true or non-bool help value stops the run after the values are listed.
-            if (switches["help"].variable as bool? ?? true)
+            if (switches.ContainsKey(helpString) && (switches[helpString].variable as bool? ?? true))
                 return false;
 
             // if we get here, both param counts are same and all params are valid, so set UI vars 
@@ -119,8 +119,6 @@ namespace Anagram
                 switch (thisSwitch.Value.variable.GetType().Name)
                 {
                     case "Boolean":
-                        // Stores only into the Operation's own copy of the value. The
-                        // UserParameters fields are not written here.
                         thisSwitch.Value.variable = (bool)putative[switchNo];
                         break;
                     case "Int32":
@@ -136,6 +134,8 @@ namespace Anagram
                         log.Write("*** ERROR parameter variable '" + switchNo + "' is not valid type ***");
                         return false;
                 }
+
+                this.GetType().GetField(thisSwitch.Value.description).SetValue(this, thisSwitch.Value.variable);
 
                 switchNo++;
             }
