@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Text;
 using System.IO;
+using System.Globalization;
 
 namespace Anagram
 {
@@ -193,6 +194,10 @@ namespace Anagram
 
         static void Main(string[] args)
         {
+            // Instrument replies, commands and the CSV use '.' as the decimal point, whatever the
+            // PC's locale.
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+
             try
             {
                 log.Write("*** 3245A calibration v0.2 ***");

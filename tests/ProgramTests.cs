@@ -8,11 +8,18 @@ namespace Anagram.Tests;
 /// </summary>
 public class ProgramTests
 {
-    internal static (string Output, string Folder) Start(string programFolder, params string[] switches)
+    internal static (string Output, string Folder) Start(string programFolder, params string[] switches) => Start(programFolder, null, switches);
+
+    /// <summary>
+    /// Runs the program with LC_ALL set to locale, unless it is null.
+    /// </summary>
+    internal static (string Output, string Folder) Start(string programFolder, string locale, string[] switches)
     {
         string folder = Directory.CreateTempSubdirectory("3245Acalibration-").FullName;
 
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
+        if (locale != null)
+            start.Environment["LC_ALL"] = locale;
         start.ArgumentList.Add(Path.Combine(programFolder, "3245Acalibration.dll"));
         foreach (string s in switches)
             start.ArgumentList.Add(s);
@@ -98,6 +105,16 @@ public class ProgramTests
 
         Assert.Contains("target 1E-01A result 1E-01A target accuracy 23500nA", output);
         Assert.Contains("target 5E-02A result 5E-02A target accuracy 13400nA", output);
+    }
+
+    [Fact]
+    public void ReadingsAreTakenWithADecimalPointUnderACommaDecimalLocale()
+    {
+        string output = Start(AppContext.BaseDirectory, "de_DE.UTF-8", new[] { "/RUNPERFORMANCECHECK", "/RESOLUTION=HIGH", "/SETTLETIMEINMS=0", "/NPLC=1" }).Output;
+
+        Assert.Contains("TEMP? 36.500000", output);
+        Assert.Contains("target 6.25E-01V result 6.25E-01V", output);
+        Assert.DoesNotContain("is in range FALSE", output);
     }
 
     [Fact]
