@@ -22,12 +22,11 @@ namespace Anagram
 
         public void ListDefaultValues()
         {
-            Type t = this.GetType();
+            Type type = this.GetType();
             // A fresh instance supplies the defaults, so values already parsed into this one don't
             // show as defaults.
-            var o = (ParameterHandling)Activator.CreateInstance(t, log);
+            var o = Activator.CreateInstance(type, log);
 
-            Type type = this.GetType();
             FieldInfo[] fields = type.GetFields();
             int helpStringIndex = 0;
             foreach (var field in fields)
