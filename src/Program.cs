@@ -1524,7 +1524,7 @@ namespace Anagram
                 }
             }
 
-            public new void Add(ErrorBound errorBound)
+            public void Add(ErrorBound errorBound)
             {
                 // The key is range plus value, so each range's points form their own block in the
                 // sorted order. This works only while every value in a range stays below the gap
