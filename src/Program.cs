@@ -464,8 +464,6 @@ namespace Anagram
         {
             Test afterTest;
 
-            int index = 0;
-
             performanceResults = performanceResults ?? new Tests();
 
             foreach (Test test in calType == CalType.DCV ? dcvPerformanceTests : dciPerformanceTests)
@@ -485,8 +483,6 @@ namespace Anagram
                     // The CSV is rewritten after every point, so a run that is cut short still
                     // leaves results on disk.
                     WriteResults(calType);
-
-                    index++;
                 }
             }
 
