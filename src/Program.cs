@@ -1537,7 +1537,7 @@ namespace Anagram
             /// </summary>
             public double TargetError(double value)
             {
-                double thisPPM = 0;
+                double targetError = 0;
 
                 value = Math.Abs(value);
 
@@ -1566,11 +1566,11 @@ namespace Anagram
                     throw new AnagramException("Couldn't locate target error for value " + value);
 
                 if (upper == null)
-                    thisPPM = lower.error;
+                    targetError = lower.error;
                 else
-                    thisPPM = lower.error + ((value - lower.value) / (upper.value - lower.value)) * (upper.error - lower.error);
+                    targetError = lower.error + ((value - lower.value) / (upper.value - lower.value)) * (upper.error - lower.error);
 
-                return thisPPM;
+                return targetError;
             }
         }
 
