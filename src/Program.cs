@@ -1159,19 +1159,19 @@ namespace Anagram
 
             public double HighResDCVSpec(double vSetting)
             {
-                double pp100mVSpec = Math.Abs(vSetting);
+                double absSetting = Math.Abs(vSetting);
                 double spec = 0;
 
-                if (pp100mVSpec == 0)
+                if (absSetting == 0)
                     spec = 31e-6;
-                else if (pp100mVSpec <= 0.625)
-                    spec = ((pp100mVSpec / 0.625 * (57 - 31)) + 31) * 1e-6;
-                else if (pp100mVSpec <= 1.25)
-                    spec = (((pp100mVSpec - 0.625) / 0.625 * (84 - 57)) + 57) * 1e-6;
-                else if (pp100mVSpec <= 5.125)
-                    spec = (((pp100mVSpec - 0) / 5.125 * (375 - 180)) + 180) * 1e-6;
-                else if (pp100mVSpec <= 10.25)
-                    spec = (((pp100mVSpec - 5.125) / 5.125 * (570 - 375)) + 375) * 1e-6;
+                else if (absSetting <= 0.625)
+                    spec = ((absSetting / 0.625 * (57 - 31)) + 31) * 1e-6;
+                else if (absSetting <= 1.25)
+                    spec = (((absSetting - 0.625) / 0.625 * (84 - 57)) + 57) * 1e-6;
+                else if (absSetting <= 5.125)
+                    spec = (((absSetting - 0) / 5.125 * (375 - 180)) + 180) * 1e-6;
+                else if (absSetting <= 10.25)
+                    spec = (((absSetting - 5.125) / 5.125 * (570 - 375)) + 375) * 1e-6;
                 else
                     spec = 0;
 
