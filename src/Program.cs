@@ -626,32 +626,32 @@ namespace Anagram
         /// </summary>
         private static void RunDetailedCheck(ref Tests theseResults, CalType calType)
         {
-            int minDP;
-            int maxDP;
+            int minExponent;
+            int maxExponent;
 
             if (calType == CalType.DCV)
             {
-                 minDP = -6;
-                 maxDP = 1;
+                 minExponent = -6;
+                 maxExponent = 1;
             }
             else
             {
-                minDP = -10;
-                maxDP = -1;
+                minExponent = -10;
+                maxExponent = -1;
             }
             
             Tests testList = new Tests();
 
             testList.Add(new Test(calType, 0));
 
-            for (int exponent = minDP; exponent <= maxDP; exponent++ )
+            for (int exponent = minExponent; exponent <= maxExponent; exponent++ )
             {
                 double value = Math.Pow(10, exponent);
 
                 testList.Add(new Test(calType, value));
                 testList.Add(new Test(calType, -value));
 
-                if (exponent < maxDP )
+                if (exponent < maxExponent )
                 {
                     testList.Add(new Test(calType, value * 2));
                     testList.Add(new Test(calType, -value * 2));
