@@ -169,7 +169,7 @@ namespace Anagram
                 bool isHelpVariable = variableAsName == "help";
                 string variableAsSwitch = isHelpVariable ? helpString : variableAsName;
                 // Any switch without a config file entry is expected on the command line.
-                bool isSwitchInCommandLine = GetAppConfigValue(variableAsSwitch) == null ? true : false;
+                bool isSwitchInCommandLine = GetAppConfigValue(variableAsSwitch) == null;
 
                 object variableAsValue = thisVariable.GetValue(this);
 
@@ -211,8 +211,6 @@ namespace Anagram
         {
             errorString = string.Empty;
 
-            bool tempParameter;
-
             bool isTrue = String.Equals(parameter, "true", StringComparison.OrdinalIgnoreCase);
             bool isFalse = String.Equals(parameter, "false", StringComparison.OrdinalIgnoreCase);
 
@@ -223,7 +221,7 @@ namespace Anagram
                 return false;
             }
 
-            putative = tempParameter = isTrue;
+            putative = isTrue;
 
             return true;
         }
@@ -231,8 +229,6 @@ namespace Anagram
         private bool GoodString(string parameter, string messageString, out string errorString, out object putative)
         {
             errorString = string.Empty;
-
-            string tempParameter;
 
             if (parameter == null)
             {
@@ -248,7 +244,7 @@ namespace Anagram
                 return false;
             }
 
-            putative = tempParameter = parameter;
+            putative = parameter;
 
             return true;
         }
