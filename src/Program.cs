@@ -40,7 +40,7 @@ namespace Anagram
         static UserParameters userParameters = new UserParameters(log);
         static Utils utils = new Utils(log);
 
-        public static ErrorBounds DCVErrorBounds = new ErrorBounds(CalType.DCV)  // error bounds for a PPM of reading
+        public static ErrorBounds DCVErrorBounds = new ErrorBounds(CalType.DCV)  // error bounds in volts
         {
             new ErrorBound(1, 0     , 31e-6),    // 1V range, all targets 0 to 1.25V
             new ErrorBound(1, 0.625 , 57e-6),
